@@ -375,7 +375,7 @@ public class BountyHunterSystem : Script
             if (!(_bailBlip?.Exists() == true))
             {
                 _bailBlip = World.CreateBlip(BailOfficePos);
-                _bailBlip.Sprite = BlipSprite.GarageForCar;
+                _bailBlip.Sprite = BlipSprite.Garage;
                 _bailBlip.Color = BlipColor.Blue;
                 _bailBlip.Name = "Bail Enforcement";
                 _bailBlip.IsShortRange = true;
@@ -1368,7 +1368,7 @@ public class BountyHunterSystem : Script
         if (dog?.Exists() != true) return;
         Blip blip = dog.AddBlip();
         if (blip == null) return;
-        blip.Sprite = BlipSprite.Dog;
+        blip.Sprite = BlipSprite.Standard;
         blip.Color = BlipColor.Red;
         blip.Scale = 0.7f;
         blip.Name = "K9 Unit";

@@ -150,7 +150,7 @@ public class CustodyManager : Script
         _bars.Add(_timerBar);
 
         _controlsLocked = true;
-        MessageHub.ShowHelp("Press ~INPUT_CONTEXT~ to open the jail menu.", 4000, isSilent: true);
+        MessageHub.ShowHelp("Press ~INPUT_CONTEXT~ to open the jail menu.", 4000, sound: false);
     }
 
     private void UpdateJailTimer()

@@ -199,7 +199,7 @@ public class ModSettingsMenu : Script
         AddBountyItem("Place bounty 5★ (10 hunters)", () => BountyHunterSystem.Instance?.PlaceBounty(BountyTrigger.WantedLevel, 5));
         AddBountyItem("Spawn wave now", () => BountyHunterSystem.Instance?.DebugSpawnWaveNow());
         AddBountyItem("Show bounty status", ShowBountyStatus);
-        AddBountyItem("Clear bounty", () => BountyHunterSystem.Instance?.ResolveBounty(survived: false));
+        AddBountyItem("Clear bounty", () => BountyHunterSystem.Instance?.ResolveBounty(delivered: false));
     }
 
     private static NativeCheckboxItem Checkbox(string title, bool initialValue, Action<bool> onChanged)

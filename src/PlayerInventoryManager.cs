@@ -18,9 +18,10 @@ internal static class PlayerInventoryManager
 
     /// <summary>
     /// Pass overwriteEmpty as true to replace an earlier save even when the ped holds no weapons,
-    /// so the old loadout is not restored later.
+    /// so the old loadout is not restored later. Pass strip as true to take the weapons off the ped
+    /// once they are saved.
     /// </summary>
-    public static void SaveCurrentWeapons(Ped ped, bool overwriteEmpty = false)
+    public static void SaveCurrentWeapons(Ped ped, bool overwriteEmpty = false, bool strip = false)
     {
         if (ped == null || !ped.Exists()) return;
 
@@ -47,6 +48,7 @@ internal static class PlayerInventoryManager
         _savedWeapons.Clear();
         _savedWeapons.AddRange(list);
         _selectedWeapon = current;
+        if (strip) ped.Weapons.RemoveAll();
     }
 
     public static void RestoreSavedWeapons(Ped ped)

@@ -70,7 +70,7 @@ public class Trial : Script
         CellDoorLock.Lock();
         FadeIn(800);
 
-        MessageHub.ShowHelp("Press ~INPUT_CONTEXT~ to open the lawyer menu.", 4000, isSilent: true);
+        MessageHub.ShowHelp("Press ~INPUT_CONTEXT~ to open the lawyer menu.", 4000, sound: false);
     }
 
     private void OnTick(object _, EventArgs __)
@@ -86,7 +86,7 @@ public class Trial : Script
         if (_stage == Stage.AwaitMenu && !LawyerMenu.IsOpenStatic)
         {
             _stage = Stage.AwaitKey;
-            MessageHub.ShowHelp("Press ~INPUT_CONTEXT~ to open the lawyer menu.", 4000, isSilent: true);
+            MessageHub.ShowHelp("Press ~INPUT_CONTEXT~ to open the lawyer menu.", 4000, sound: false);
         }
         else if (_stage == Stage.AwaitKey && Game.IsControlJustPressed(Control.Context))
         {
