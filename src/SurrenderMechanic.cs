@@ -155,9 +155,9 @@ public class SurrenderMechanic : Script
                 bool enteredVehicle = player.IsInVehicle();
                 bool animationBroken = !IsPedSurrendering(player);
                 bool weaponDrawn = player.Weapons.Current.Hash != WeaponHash.Unarmed;
-                bool attacked = Function.Call<bool>(Hash.IS_CONTROL_PRESSED, 0, (int)GTA.Control.Attack)
-                    || Function.Call<bool>(Hash.IS_CONTROL_PRESSED, 0, (int)GTA.Control.MeleeAttack1)
-                    || Function.Call<bool>(Hash.IS_CONTROL_PRESSED, 0, (int)GTA.Control.MeleeAttackAlternate);
+                bool attacked = Function.Call<bool>(Hash.IS_DISABLED_CONTROL_PRESSED, 0, (int)GTA.Control.Attack)
+                    || Function.Call<bool>(Hash.IS_DISABLED_CONTROL_PRESSED, 0, (int)GTA.Control.MeleeAttack1)
+                    || Function.Call<bool>(Hash.IS_DISABLED_CONTROL_PRESSED, 0, (int)GTA.Control.MeleeAttackAlternate);
 
                 // Break checks return on the first hit in order of severity, so attacking while
                 // armed is reported as Attacked and gets the harsher wanted restore and forced
