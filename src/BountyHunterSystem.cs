@@ -125,7 +125,7 @@ public class BountyHunterSystem : Script
     private readonly HashSet<string> _countedCrimeFlags = new HashSet<string>();
     private object _lastBcChase = null;
 
-    private const string BountySavePath = "scripts\\SurrenderAndServeBounty.xml";
+    private static readonly string BountySavePath = Path.Combine("scripts", "SurrenderAndServeBounty.xml");
     private bool _bountyLoaded = false;
 
     private static readonly Vector3 BailOfficePos = new Vector3(485.751f, -944.165f, 27.148f);
