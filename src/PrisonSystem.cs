@@ -159,6 +159,7 @@ public class PrisonSystem : Script
         _state = PrisonState.Idle;
         _timerPaused = false;
         RestoreFreePlayerState();
+        CustodyManager.Instance?.FinishEscapeRun();
     }
 
     public void BeginEscapeRun()
@@ -437,6 +438,7 @@ public class PrisonSystem : Script
         // The state goes to Idle only at the end. Until then the fade waits keep ticking with the
         // old state.
         _state = PrisonState.Idle;
+        CustodyManager.Instance?.FinishEscapeRun();
     }
 
     public string GetDebugStatus()
@@ -456,8 +458,9 @@ public class PrisonSystem : Script
         p.IsInvincible = true;
         p.IsPositionFrozen = true;
 
-        // Save weapons BEFORE removing them.
-        PlayerInventoryManager.SaveCurrentWeapons(p, overwriteEmpty: true);
+        // Save weapons BEFORE removing them; a prisoner brought in unarmed keeps the loadout saved
+        // at the arrest.
+        PlayerInventoryManager.SaveCurrentWeapons(p);
         p.Weapons.RemoveAll();
         SetPrisonControlsLocked(true);
     }

@@ -168,12 +168,12 @@ public class Trial : Script
         _cam = null;
 
         var p = Game.Player.Character;
-        p.IsInvincible = false;
 
         // Only an acquitted player is moved to the courthouse exit; after a guilty verdict the
-        // position is left to the prison hand-off.
+        // position and invincibility are left to the prison hand-off.
         if (!_verdictGuilty)
         {
+            p.IsInvincible = false;
             p.Position = FreePos;
             p.Heading  = FreeHeading;
         }
