@@ -240,32 +240,22 @@ namespace LemonUI.Scaleform
         Wasted,
     }
 
-    /// <summary>A full-screen banner. It prints when it shows or its title changes, and fades out over the given time.</summary>
+    /// <summary>A full-screen banner. It prints a line when it shows, and fades out over the given time.</summary>
     public class BigMessage : IProcessable
     {
         private bool _visible;
-        private string _title;
         private double _fadeEndMs = -1;
 
         public BigMessage(string title, string message)
         {
-            _title = title;
+            Title = title;
             Message = message;
         }
 
         public MessageType Type { get; set; }
         public string Message { get; set; }
 
-        public string Title
-        {
-            get => _title;
-            set
-            {
-                if (value == _title) return;
-                _title = value;
-                if (_visible) Announce();
-            }
-        }
+        public string Title { get; set; }
 
         public bool Visible
         {
@@ -284,9 +274,9 @@ namespace LemonUI.Scaleform
             if (!_visible) return;
             bool fading = _fadeEndMs >= 0;
             if (fading && StandIn.Host.NowMs >= _fadeEndMs) return;
-            StandIn.Host.Draw($"banner: {_title} | {Message}{(fading ? " (fading)" : "")}");
+            StandIn.Host.Draw($"banner: {Title} | {Message}{(fading ? " (fading)" : "")}");
         }
 
-        private void Announce() => StandIn.Host.Print($"[banner] {_title} | {Message}");
+        private void Announce() => StandIn.Host.Print($"[banner] {Title} | {Message}");
     }
 }

@@ -28,7 +28,7 @@ namespace StandIn
         {
             foreach (string line in Host.Drawn) Host.Print("[screen] " + line);
             if (Sim.Help != null) Host.Print("[screen] help: " + Sim.Help);
-            Host.Print("[screen] fade: " + Sim.Fade.ToString().ToLowerInvariant());
+            Host.Print("[screen] fade: " + (Sim.Fade == Fade.FadingOut ? "fading out" : Sim.Fade == Fade.FadingIn ? "fading in" : Sim.Fade.ToString().ToLowerInvariant()));
             foreach (Blip blip in Sim.Blips)
                 Host.Print($"[screen] blip: {blip.Name} ({blip.Sprite}, {blip.Color}) at {Format(blip.Position)}" +
                            (blip.Entity != null ? $" on {blip.Entity.Handle}" : "") + (blip.IsFlashing ? " flashing" : ""));
