@@ -19,11 +19,13 @@ public sealed class Game : IDisposable
 {
     private readonly AppDomain _domain;
     private readonly GameProxy _game;
+    private readonly bool _ownsFolder;
 
+    /// <summary>Starts the game in a new working folder, or in the given one (which the caller then owns).</summary>
     public Game(bool betterChases = false, string folder = null)
     {
-        Folder = folder ?? Path.Combine(Path.GetTempPath(), "sas-test-" + Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(Folder);
+        _ownsFolder = folder == null;
+        Folder = folder ?? NewFolder();
         _domain = AppDomain.CreateDomain("game", null, new AppDomainSetup { ApplicationBase = AppDomain.CurrentDomain.BaseDirectory });
         _game = (GameProxy)_domain.CreateInstanceAndUnwrap(typeof(GameProxy).Assembly.FullName, typeof(GameProxy).FullName);
         _game.Start(Folder, betterChases);
@@ -31,16 +33,36 @@ public sealed class Game : IDisposable
 
     public string Folder { get; }
 
+    /// <summary>A new, empty working folder with its scripts/ folder.</summary>
+    public static string NewFolder()
+    {
+        string folder = Path.Combine(Path.GetTempPath(), "sas-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(Path.Combine(folder, "scripts"));
+        return folder;
+    }
+
     /// <summary>Everything the game printed so far.</summary>
     public string Output => _game.Output;
 
     /// <summary>Runs the GameHost commands, then returns what the game printed meanwhile.</summary>
     public string Run(params string[] commands) => _game.Run(commands);
 
-    /// <summary>Runs frames until the game prints a line containing the text; returns what it printed meanwhile.</summary>
+    /// <summary>
+    /// Runs frames until the game has printed the text after what the previous RunUntil found (it may
+    /// already have, during a Run); returns the output from there on.
+    /// </summary>
     public string RunUntil(string text, int timeoutMs = 20000)
     {
         string printed = _game.RunUntil(text, timeoutMs);
+        Assert.True(printed.Contains(text), $"'{text}' did not show within {timeoutMs} ms:\n{printed}");
+        return printed;
+    }
+
+    /// <summary>Runs the command every quarter second until what it prints contains the text; returns that output.</summary>
+    public string Poll(string command, string text, int timeoutMs = 20000)
+    {
+        string printed = "";
+        for (int waited = 0; waited <= timeoutMs && !printed.Contains(text); waited += 250) printed = Run("wait 250", command);
         Assert.True(printed.Contains(text), $"'{text}' did not show within {timeoutMs} ms:\n{printed}");
         return printed;
     }
@@ -50,11 +72,19 @@ public sealed class Game : IDisposable
 
     public void Call(string path, params object[] arguments) => _game.Call(path, arguments);
 
+    /// <summary>Sets a field of the mod, e.g. a random roll the test has to fix.</summary>
+    public void Set(string path, object value) => _game.Set(path, value);
+
     public void Dispose()
     {
         _game.Stop();
         AppDomain.Unload(_domain);
-        try { Directory.Delete(Folder, true); } catch (IOException) { }
+        if (_ownsFolder) Delete(Folder);
+    }
+
+    public static void Delete(string folder)
+    {
+        try { Directory.Delete(folder, true); } catch (IOException) { }
     }
 }
 
@@ -63,6 +93,7 @@ public sealed class GameProxy : MarshalByRefObject
 {
     private readonly StringWriter _output = new StringWriter();
     private Assembly _mod;
+    private int _found;
 
     public string Output => _output.ToString();
 
@@ -85,9 +116,11 @@ public sealed class GameProxy : MarshalByRefObject
 
     public string RunUntil(string text, int timeoutMs)
     {
-        int from = _output.GetStringBuilder().Length;
+        int from = _found;
         double until = Host.NowMs + timeoutMs;
-        while (Host.NowMs < until && _output.ToString().IndexOf(text, from, StringComparison.Ordinal) < 0) Host.RunFrame();
+        int at;
+        while ((at = _output.ToString().IndexOf(text, from, StringComparison.Ordinal)) < 0 && Host.NowMs < until) Host.RunFrame();
+        if (at >= 0) _found = at + text.Length;
         return _output.ToString().Substring(from);
     }
 
@@ -96,9 +129,16 @@ public sealed class GameProxy : MarshalByRefObject
     public void Call(string path, object[] arguments)
     {
         object owner = Resolve(path.Substring(0, path.LastIndexOf('.')), out _, out _);
-        string name = path.Substring(path.LastIndexOf('.') + 1);
-        owner.GetType().GetMethod(name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).Invoke(owner, arguments);
+        owner.GetType().GetMethod(path.Substring(path.LastIndexOf('.') + 1), All).Invoke(owner, arguments);
     }
+
+    public void Set(string path, object value)
+    {
+        object owner = Resolve(path.Substring(0, path.LastIndexOf('.')), out _, out _);
+        owner.GetType().GetField(path.Substring(path.LastIndexOf('.') + 1), All).SetValue(owner, value);
+    }
+
+    private const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
 
     public void Stop() => Host.Out = TextWriter.Null;
 
@@ -110,9 +150,8 @@ public sealed class GameProxy : MarshalByRefObject
         object value = null;
         foreach (string part in parts.Skip(1))
         {
-            const BindingFlags all = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
-            FieldInfo field = type.GetField(part, all);
-            value = field != null ? field.GetValue(owner) : type.GetProperty(part, all).GetValue(owner);
+            FieldInfo field = type.GetField(part, All);
+            value = field != null ? field.GetValue(owner) : type.GetProperty(part, All).GetValue(owner);
             owner = value;
             type = value?.GetType();
             if (value == null) break;

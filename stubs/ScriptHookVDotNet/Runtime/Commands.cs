@@ -22,6 +22,7 @@ namespace StandIn
         {
             public Keys? Key;
             public int Control;
+            public bool Blocks;
             public long Frame;
             public double AtMs;
         }
@@ -31,10 +32,10 @@ namespace StandIn
             lock (Pending) Pending.Enqueue(line);
         }
 
-        /// <summary>True once every queued command has run and its waits and key releases are over.</summary>
+        /// <summary>True once every queued command has run and its waits and presses are over (a hold may go on).</summary>
         public static bool Idle
         {
-            get { lock (Pending) return Pending.Count == 0 && Releases.Count == 0 && Host.NowMs >= _resumeAtMs && Host.FrameCount >= _resumeFrame; }
+            get { lock (Pending) return Pending.Count == 0 && !Releases.Any(r => r.Blocks) && Host.NowMs >= _resumeAtMs && Host.FrameCount >= _resumeFrame; }
         }
 
         /// <summary>Called at the start of every frame: releases what is due, then runs the commands whose turn has come.</summary>
@@ -45,9 +46,9 @@ namespace StandIn
                 if (Host.FrameCount < release.Frame || Host.NowMs < release.AtMs) continue;
                 if (release.Key.HasValue) Input.SetKey(release.Key.Value, false); else Input.SetControl(release.Control, false);
                 Releases.Remove(release);
-                _resumeFrame = Host.FrameCount + 1;
+                if (release.Blocks) _resumeFrame = Host.FrameCount + 1;
             }
-            while (Releases.Count == 0 && Host.NowMs >= _resumeAtMs && Host.FrameCount >= _resumeFrame)
+            while (!Releases.Any(r => r.Blocks) && Host.NowMs >= _resumeAtMs && Host.FrameCount >= _resumeFrame)
             {
                 string line;
                 lock (Pending)
@@ -75,17 +76,19 @@ namespace StandIn
             Ped player = Sim.PlayerPed;
             switch (words[0].ToLowerInvariant())
             {
+                // Several keys or controls in one command go down together, in the same frame. A press
+                // holds the next command back until it is released; a hold does not.
                 case "press":
-                    Hold(ParseKey(words[1]), 0);
+                    foreach (string key in words.Skip(1)) Hold(ParseKey(key), 0);
                     break;
                 case "hold":
-                    Hold(ParseKey(words[1]), Number(words[2]));
+                    foreach (string key in words.Skip(1).Take(words.Length - 2)) Hold(ParseKey(key), Number(words.Last()));
                     break;
                 case "control":
-                    HoldControl(words[1], 0);
+                    foreach (string control in words.Skip(1)) HoldControl(control, 0);
                     break;
                 case "holdcontrol":
-                    HoldControl(words[1], Number(words[2]));
+                    foreach (string control in words.Skip(1).Take(words.Length - 2)) HoldControl(control, Number(words.Last()));
                     break;
                 case "wait":
                     _resumeAtMs = Host.NowMs + Number(words[1]);
@@ -149,14 +152,14 @@ namespace StandIn
         private static void Hold(Keys key, float ms)
         {
             Input.SetKey(key, true);
-            Releases.Add(new Release { Key = key, Frame = Host.FrameCount + 1, AtMs = Host.NowMs + ms });
+            Releases.Add(new Release { Key = key, Frame = Host.FrameCount + 1, AtMs = Host.NowMs + ms, Blocks = ms <= 0 });
         }
 
         private static void HoldControl(string name, float ms)
         {
             int control = (int)(GTA.Control)Enum.Parse(typeof(GTA.Control), name, true);
             Input.SetControl(control, true);
-            Releases.Add(new Release { Control = control, Frame = Host.FrameCount + 1, AtMs = Host.NowMs + ms });
+            Releases.Add(new Release { Control = control, Frame = Host.FrameCount + 1, AtMs = Host.NowMs + ms, Blocks = ms <= 0 });
         }
 
         private static Keys ParseKey(string name) => (Keys)Enum.Parse(typeof(Keys), name, true);
