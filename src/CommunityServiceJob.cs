@@ -135,7 +135,8 @@ public class CommunityServiceJob
         _ui.Process();
         DrawMarkersAndSubtitle();
         HandlePickup();
-        CheckWanderOff();
+        // A finished job has stopped and cleared its litter, and the player may already be released.
+        if (_trash.Count > 0) CheckWanderOff();
     }
 
     private void PickRandomSite()
