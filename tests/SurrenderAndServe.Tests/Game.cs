@@ -72,8 +72,11 @@ public sealed class Game : IDisposable
 
     public void Call(string path, params object[] arguments) => _game.Call(path, arguments);
 
-    /// <summary>Sets a field of the mod, e.g. a random roll the test has to fix.</summary>
+    /// <summary>Sets a field of the mod.</summary>
     public void Set(string path, object value) => _game.Set(path, value);
+
+    /// <summary>Gives a Random field of the mod a seed, so its rolls are known.</summary>
+    public void Seed(string path, int seed) => _game.Seed(path, seed);
 
     public void Dispose()
     {
@@ -137,6 +140,8 @@ public sealed class GameProxy : MarshalByRefObject
         object owner = Resolve(path.Substring(0, path.LastIndexOf('.')), out _, out _);
         owner.GetType().GetField(path.Substring(path.LastIndexOf('.') + 1), All).SetValue(owner, value);
     }
+
+    public void Seed(string path, int seed) => Set(path, new Random(seed));
 
     private const BindingFlags All = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.Instance;
 
