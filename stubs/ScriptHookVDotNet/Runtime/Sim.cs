@@ -276,11 +276,11 @@ namespace StandIn
             }
         }
 
-        /// <summary>Moves in a straight line; true once within the stopping range.</summary>
+        /// <summary>Moves in a straight line to just inside the stopping range; true once there.</summary>
         private static bool MoveToward(Entity entity, Vector3 destination, float distance, float stopRange)
         {
             Vector3 toward = destination - entity.Position;
-            float left = toward.Length() - stopRange;
+            float left = toward.Length() - Math.Max(0f, stopRange - 0.05f);
             if (left <= 0.01f) return true;
             entity.Heading = toward.ToHeading();
             entity.Place(entity.Position + toward.Normalized * Math.Min(distance, left));
