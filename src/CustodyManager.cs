@@ -320,7 +320,8 @@ public class CustodyManager : Script
 
         // Days are 30 per game-month, so for example 7 months becomes 210.
         PrisonSystem.Instance?.SendToPrison(months * 30);
-        // Set after the hand-off; OnTick does nothing in this state, and BookPlayer may reset it.
+        // Set after the hand-off; OnTick does nothing in this state, and the end of the prison term
+        // (or a new BookPlayer) resets it.
         _state = State.AwaitPrison;
     }
 
