@@ -133,7 +133,6 @@ namespace GTA
         internal int LockStatus = 1;
         internal bool LockedForPlayer;
         internal bool Handbrake;
-        internal bool EngineOn;
 
         internal Vehicle(int handle, Model model, Vector3 position, float heading) : base(handle, model, position, heading)
         {
@@ -313,22 +312,13 @@ namespace GTA
 
     public sealed class Camera
     {
-        internal Camera(Vector3 position, Vector3 rotation, float fieldOfView)
-        {
-            Position = position;
-            Rotation = rotation;
-            FieldOfView = fieldOfView;
-        }
+        internal Camera(Vector3 position) { Position = position; }
 
-        internal bool Deleted;
-        public Vector3 Position { get; set; }
-        public Vector3 Rotation { get; set; }
-        public float FieldOfView { get; set; }
+        public Vector3 Position { get; }
         public bool IsActive { get; set; }
 
         public void Delete()
         {
-            Deleted = true;
             if (World.RenderingCamera == this) World.RenderingCamera = null;
         }
     }

@@ -38,7 +38,7 @@ namespace GTA
 
         public static Blip CreateBlip(Vector3 position) => StandIn.Sim.AddBlip(new Blip(null, position));
 
-        public static Camera CreateCamera(Vector3 position, Vector3 rotation, float fov) => new Camera(position, rotation, fov);
+        public static Camera CreateCamera(Vector3 position, Vector3 rotation, float fov) => new Camera(position);
 
         /// <summary>Every point is on a road, so the street position is the point asked for.</summary>
         public static Vector3 GetNextPositionOnStreet(Vector3 position, bool unoccupied = false) => position;

@@ -193,7 +193,6 @@ namespace StandIn
                 case Hash.SET_VEHICLE_FORWARD_SPEED: if (E(a, 0) is Vehicle v6) v6.Speed = F(a, 1); return null;
                 case Hash.SET_VEHICLE_HANDBRAKE: if (E(a, 0) is Vehicle v7) v7.Handbrake = B(a, 1); return null;
                 case Hash.SET_BLIP_SPRITE: if (Arg(a, 0) is Blip blip) blip.Sprite = (BlipSprite)I(a, 1); return null;
-                case Hash.SET_VEHICLE_ENGINE_ON: if (E(a, 0) is Vehicle v8) v8.EngineOn = B(a, 1); return null;
 
                 default:
                     // Drawing, sound, AI tuning and everything else the stand-in does not model.

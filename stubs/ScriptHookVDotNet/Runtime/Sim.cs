@@ -266,7 +266,6 @@ namespace StandIn
                         MoveToward(ped, ped.Position + (away.Length() < 0.1f ? ped.ForwardVector : away.Normalized) * 10f, task.Speed * seconds, 0f);
                     break;
                 case TaskKind.EnterVehicle:
-                    if (task.Vehicle.Deleted) { ped.CurrentTask = null; return; }
                     Vector3 door = DoorPosition(task.Vehicle, task.Seat);
                     if (MoveToward(ped, door, task.Speed * seconds, 0.5f)) Seat(ped, task.Vehicle, task.Seat);
                     break;
