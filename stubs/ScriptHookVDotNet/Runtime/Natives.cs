@@ -162,7 +162,7 @@ namespace StandIn
                     return Task(a, new PedTask("flee", TaskKind.Flee) { Target = E(a, 1), StopRange = F(a, 2), Speed = 4f });
                 case Hash.TASK_ENTER_VEHICLE:
                     if (!(E(a, 1) is Vehicle car)) return null;
-                    int seat = I(a, 3) == -2 ? FreeSeat(car) : I(a, 3);
+                    int seat = I(a, 3) == -2 ? Sim.FreeSeat(car) : I(a, 3);
                     return Task(a, new PedTask("enter vehicle", TaskKind.EnterVehicle) { Vehicle = car, Target = car, Seat = seat, Speed = Sim.MoveSpeed(F(a, 4)) });
                 case Hash.TASK_LEAVE_VEHICLE: if (P(a, 0) != null) { Sim.Unseat(P(a, 0)); P(a, 0).CurrentTask = null; } return null;
                 case Hash.TASK_DRIVE_BY: return Task(a, new PedTask("drive-by", TaskKind.Aim) { Target = E(a, 1) });
@@ -204,13 +204,6 @@ namespace StandIn
         {
             if (P(a, 0) != null) Sim.SetTask(P(a, 0), task);
             return null;
-        }
-
-        private static int FreeSeat(Vehicle vehicle)
-        {
-            foreach (int seat in new[] { 0, 1, 2, -1 })
-                if (Sim.IsSeatFree(vehicle, seat)) return seat;
-            return 0;
         }
 
         private static void Out(InputArgument[] a, int index, object value)

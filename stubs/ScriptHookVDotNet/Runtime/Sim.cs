@@ -184,7 +184,7 @@ namespace StandIn
         /// <summary>Seat -1 is the driver; -2 takes the first free seat. Whoever sat there gets out.</summary>
         public static void Seat(Ped ped, Vehicle vehicle, int seat)
         {
-            if (seat == -2) seat = new[] { 0, 1, 2, -1 }.FirstOrDefault(s => !vehicle.Seats.ContainsKey(s) || vehicle.Seats[s] == ped);
+            if (seat == -2) seat = FreeSeat(vehicle, ped);
             Unseat(ped);
             if (vehicle.Seats.TryGetValue(seat, out Ped occupant)) Unseat(occupant);
             vehicle.Seats[seat] = ped;
@@ -205,6 +205,10 @@ namespace StandIn
         }
 
         public static bool IsSeatFree(Vehicle vehicle, int seat) => seat >= -1 && seat <= 2 && !vehicle.Seats.ContainsKey(seat);
+
+        /// <summary>The first free passenger seat, else the driver's (a seat the ped holds counts as free); 0 when all are taken.</summary>
+        public static int FreeSeat(Vehicle vehicle, Ped ped = null) =>
+            new[] { 0, 1, 2, -1 }.FirstOrDefault(s => IsSeatFree(vehicle, s) || (vehicle.Seats.TryGetValue(s, out Ped sitting) && sitting == ped));
 
         public static Vector3 DoorPosition(Vehicle vehicle, int seat)
         {
