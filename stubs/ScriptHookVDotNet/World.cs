@@ -43,9 +43,9 @@ namespace GTA
         /// <summary>Every point is on a road, so the street position is the point asked for.</summary>
         public static Vector3 GetNextPositionOnStreet(Vector3 position, bool unoccupied = false) => position;
 
-        /// <summary>Drawing only: nothing to do in the stand-in.</summary>
+        /// <summary>Listed by the screen command as drawn in the last frame: type and position.</summary>
         public static void DrawMarker(MarkerType type, Vector3 pos, Vector3 dir, Vector3 rot, Vector3 scale, Color color,
             bool bobUpAndDown = false, bool faceCamera = false, bool rotateY = false, string textueDict = null,
-            string textureName = null, bool drawOnEntity = false) { }
+            string textureName = null, bool drawOnEntity = false) => StandIn.Host.Draw($"marker: {type} at {StandIn.Report.Format(pos)}");
     }
 }

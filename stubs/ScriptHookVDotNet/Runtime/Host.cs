@@ -29,7 +29,7 @@ namespace StandIn
         public static bool QuitRequested { get; internal set; }
         public static Assembly BetterChases { get; private set; }
 
-        /// <summary>What LemonUI drew in the last whole frame, for the screen command.</summary>
+        /// <summary>What was drawn in the last whole frame (LemonUI, rects, markers), for the screen command.</summary>
         internal static List<string> Drawn { get; private set; } = new List<string>();
 
         /// <summary>Real milliseconds since the host started.</summary>
@@ -44,7 +44,7 @@ namespace StandIn
             }
         }
 
-        /// <summary>Called by whatever draws this frame (menus, timer bars, banners) in place of drawing.</summary>
+        /// <summary>Called by whatever draws this frame (menus, timer bars, banners, rects, markers) in place of drawing.</summary>
         public static void Draw(string line) => _drawing.Add(line);
 
         internal static void Register(Script script) => Scripts.Add(script);

@@ -1,6 +1,7 @@
 // Part of the game stand-in: the game's natives that the mod calls, served from the world in Sim.
 // Natives that only draw or play sound, and hashes not handled here, do nothing and return nothing.
 using System;
+using System.Globalization;
 using System.Text;
 using GTA;
 using GTA.Math;
@@ -193,9 +194,13 @@ namespace StandIn
                 case Hash.SET_VEHICLE_FORWARD_SPEED: if (E(a, 0) is Vehicle v6) v6.Speed = F(a, 1); return null;
                 case Hash.SET_VEHICLE_HANDBRAKE: if (E(a, 0) is Vehicle v7) v7.Handbrake = B(a, 1); return null;
                 case Hash.SET_BLIP_SPRITE: if (Arg(a, 0) is Blip blip) blip.Sprite = (BlipSprite)I(a, 1); return null;
+                case Hash.DRAW_RECT:
+                    Host.Draw(string.Format(CultureInfo.InvariantCulture, "rect: centre ({0:0.000}, {1:0.000}) size {2:0.000} x {3:0.000} colour {4},{5},{6},{7}",
+                        F(a, 0), F(a, 1), F(a, 2), F(a, 3), I(a, 4), I(a, 5), I(a, 6), I(a, 7)));
+                    return null;
 
                 default:
-                    // Drawing, sound, AI tuning and everything else the stand-in does not model.
+                    // Text drawing, sound, AI tuning and everything else the stand-in does not model.
                     return null;
             }
         }
