@@ -685,6 +685,8 @@ public class BountyHunterSystem : Script
         if (!ModSettings.BountyHuntersEnabled) return;
         if (IsInMissionContext()) return;
         if (Game.Player.WantedLevel < 1) return;
+        // Custody already counts as delivery, so stars gained while held (an escape run) place none.
+        if (CustodyManager.Instance?.IsInCustody == true) return;
         PlaceBounty(BountyTrigger.WantedLevel, Game.Player.WantedLevel);
     }
 

@@ -145,7 +145,9 @@ public class PrisonTests
             game.Run("teleport 2500 2300 33", "wanted 0");
             game.RunUntil("[banner] ~y~Prison Break~s~ | ~y~You escaped custody.~s~", 10000);
             string free = game.Run("wait 1000", "state");
-            // Custody ended with the escape: the PrisonEscape bounty is placed and stands.
+            // The stars of the run place no bounty while in custody; custody ended with the escape,
+            // so the PrisonEscape bounty is placed and stands.
+            Assert.DoesNotContain("bounty has been placed", game.Output.Substring(0, game.Output.IndexOf("Prison Break")));
             string afterwards = game.Output.Substring(game.Output.IndexOf("Prison Break"));
             Assert.Contains("[notify] ~r~A ~y~$4,000~r~ bounty has been placed on your head.", afterwards);
             Assert.DoesNotContain("Bounty cleared", afterwards);
@@ -159,8 +161,7 @@ public class PrisonTests
     {
         using (var game = new Game())
         {
-            game.Run(Menu.Pick(Menu.Debug, 1));
-            game.Run(Menu.Close);
+            game.Call("CustodyManager.Instance.StartPrisonByWantedLevel");
             game.Run("wait 300", "press E", "press Down", "press Enter");
             int before = Days(game.Read("PrisonSystem.Instance._daysLeft"));
             game.Run("wait 500", "press E");
@@ -170,6 +171,7 @@ public class PrisonTests
             Assert.Contains("[banner] ~b~Escape Failed~s~ | ~b~You surrendered during the escape. Sentence extended.~s~", back);
             Assert.Contains(PrisonCell, back);
             Assert.Equal(before + 1, Days(game.Read("PrisonSystem.Instance._daysLeft")));
+            Assert.DoesNotContain("bounty has been placed", game.Output);
         }
     }
 
