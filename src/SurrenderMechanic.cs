@@ -614,9 +614,15 @@ public class SurrenderMechanic : Script
 
         Companions.Dismiss();
 
+        // The kneel of the direct booking ends here; the transport path has already cleared it.
+        Function.Call(Hash.CLEAR_PED_TASKS_IMMEDIATELY, player);
         player.Position = MissionRowBookingPos;
+        // The reset runs before the booking, so custody keeps the invincibility it sets; the saved
+        // stars are read first, because the reset clears them.
+        int bookedStars = _previousWantedLevel;
+        ResetState();
         // Booking always gets at least 1 star of severity, even when no wanted level was saved.
-        CustodyManager.Instance?.BookPlayer(_previousWantedLevel <= 0 ? 1 : _previousWantedLevel);
+        CustodyManager.Instance?.BookPlayer(bookedStars <= 0 ? 1 : bookedStars);
         // The wanted state is cleared after booking so the booking reads the saved level, not an
         // already cleared one.
         BCPlusIntegration.ClearWantedState(5, true, true);
@@ -626,7 +632,6 @@ public class SurrenderMechanic : Script
         Function.Call(Hash.SET_EVERYONE_IGNORE_PLAYER, Game.Player, false);
 
         _wantedFrozen = false;
-        ResetState();
         FadeIn();
     }
 

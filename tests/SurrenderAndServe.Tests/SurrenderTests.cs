@@ -98,6 +98,8 @@ public class SurrenderTests
             Assert.Contains("time scale: 0.35 filter: CAMERA_BW", arrest);
             Assert.Contains("[help] Press ~INPUT_CONTEXT~ to open the jail menu.", arrest);
             Assert.Contains("[state] wanted 0/5", arrest);
+            // Booked straight away: standing, and custody keeps the invincibility it sets.
+            Assert.Contains("invincible yes police ignore no ragdoll no anim none", arrest);
         }
     }
 
