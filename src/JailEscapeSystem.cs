@@ -286,6 +286,8 @@ public class JailEscapeSystem : Script
         _minigameActive = true;
         _state = EscapeState.Lockpicking;
         StartLockpickAnimation();
+        // One frame passes first, so the Context press that opened the minigame is not read as a pick.
+        Wait(0);
 
         try
         {

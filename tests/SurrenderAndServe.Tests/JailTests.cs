@@ -24,26 +24,30 @@ public class JailTests
     }
 
     /// <summary>
-    /// Plays the lockpick by its bar: presses once the pick is inside the green zone (a hit) or well
-    /// outside it (a miss). A key release lands two frames later, so for it the pick is led.
+    /// Plays the lockpick by the bar on the screen: presses once the pick is inside the green zone
+    /// (a hit) or well outside it (a miss). The screen shows the frame before, and a key release
+    /// lands two frames later, so the pick is led by one or three frames.
     /// </summary>
     private static void Pick(Game game, bool hit, string press = "press E")
     {
-        int lead = press.StartsWith("press E") ? 0 : 2;
+        int lead = press.StartsWith("press E") ? 1 : 3;
+        float last = float.NaN;
         for (int frame = 0; frame < 1000; frame++)
         {
-            float pick = Number(game.Read("LockpickMinigame.Instance._pickPosition"));
-            float start = Number(game.Read("LockpickMinigame.Instance._sweetSpotStart"));
-            float step = Number(game.Read("LockpickMinigame.Instance._direction")) * Number(game.Read("LockpickMinigame.Instance._speed")) * 0.0165f;
-            float at = pick + lead * step;
-            bool inside = at >= start + 0.02f && at <= start + 0.055f && at > 0.05f && at < 0.95f;
-            bool outside = pick < start - 0.15f || pick > start + 0.25f;
+            string screen = game.Run("screen");
+            Match zone = Regex.Match(screen, @"rect: centre \(([\d.]+), 0\.780\) size 0\.035 x 0\.038 colour 70,210,90");
+            Match dot = Regex.Match(screen, @"rect: centre \(([\d.]+), 0\.780\) size 0\.008");
+            if (!zone.Success || !dot.Success) continue;
+            float centre = Number(zone.Groups[1].Value), pick = Number(dot.Groups[1].Value);
+            float at = pick + lead * (pick - last);
+            bool inside = Math.Abs(at - centre) < 0.007f && at > 0.295f && at < 0.705f;
+            bool outside = Math.Abs(pick - centre) > 0.1f;
+            last = pick;
             if (hit ? inside : outside)
             {
                 game.Run(press);
                 return;
             }
-            game.Run();
         }
         Assert.True(false, "the pick never got where it was wanted");
     }
@@ -135,6 +139,16 @@ public class JailTests
             Assert.InRange(Seconds(game.Run("wait 100", "screen")) - before, 50, 61);
             Assert.Contains(DoorLocked, game.Run("state"));
             Assert.Contains("Attempt Escape (Failed) (disabled)", game.Run("press E"));
+
+            // The next term's attempt: the E that opens the minigame is not a pick, so one miss does not break it.
+            game.Run("press Back");
+            game.Call("CustodyManager.Instance.IncreaseTimer", -300);
+            game.RunUntil("[banner] ~r~Released~s~");
+            Jail(game);
+            game.Set("JailEscapeSystem.Instance._hasLockpick", true);
+            game.Run("press E", "press Down", "press Enter", "teleport 461.2 -993.8 24.9", "wait 300", "press E", "wait 100");
+            Pick(game, hit: false);
+            Assert.DoesNotContain("Lockpick broke", game.Run("wait 1200"));
         }
     }
 
@@ -177,12 +191,13 @@ public class JailTests
         {
             game.Run("weapon Pistol 25");
             game.Call("CustodyManager.Instance.BookPlayer", 2);
-            string started = game.RunUntil("[subtitle] Collect ") + game.Run("state");
+            string started = game.RunUntil("[subtitle] Collect ") + game.Run("state", "screen");
             Assert.Contains(Jumpsuit, started);
             Match left = Regex.Match(started, @"Collect (\d+) more bags");
             Assert.True(left.Success, started);
 
-            string[] litter = game.Read("CustodyManager.Instance._job._trash").Split(';');
+            string[] litter = Regex.Matches(started, @"marker: UpsideDownCone at \(([-\d.]+), ([-\d.]+), ([-\d.]+)\)")
+                                   .Cast<Match>().Select(m => $"{m.Groups[1]} {m.Groups[2]} {m.Groups[3]}").ToArray();
             Assert.InRange(litter.Length, 25, 50);
             Assert.Contains($"[subtitle] Collect {int.Parse(left.Groups[1].Value) - 1} more bags", game.Run("teleport " + litter[0], "wait 200", "press E", "wait 1200"));
 
