@@ -1,5 +1,6 @@
 // Part of the game stand-in: the game's natives that the mod calls, served from the world in Sim.
-// Natives that only draw or play sound, and hashes not handled here, do nothing and return nothing.
+// DRAW_RECT goes to the screen's draw list; natives that only draw text or play sound, and hashes not
+// handled here, do nothing and return nothing.
 using System;
 using System.Globalization;
 using System.Text;
