@@ -130,9 +130,8 @@ public class JailTests
         using (var game = new Game())
         {
             Jail(game);
-            game.Set("JailEscapeSystem.Instance._hasLockpick", true);
             int before = Seconds(game.Run("screen"));
-            game.Run("press E", "press Down", "press Enter", "teleport 461.2 -993.8 24.9", "wait 300", "press E", "wait 100");
+            OpenCellDoorLockpick(game);
             Pick(game, hit: false);
             Pick(game, hit: false);
             game.RunUntil("[notify] ~r~Lockpick broke.~s~ Your sentence was increased.");
@@ -145,11 +144,17 @@ public class JailTests
             game.Call("CustodyManager.Instance.IncreaseTimer", -300);
             game.RunUntil("[banner] ~r~Released~s~");
             Jail(game);
-            game.Set("JailEscapeSystem.Instance._hasLockpick", true);
-            game.Run("press E", "press Down", "press Enter", "teleport 461.2 -993.8 24.9", "wait 300", "press E", "wait 100");
+            OpenCellDoorLockpick(game);
             Pick(game, hit: false);
             Assert.DoesNotContain("Lockpick broke", game.Run("wait 1200"));
         }
+    }
+
+    /// <summary>With a lockpick in jail: the jail menu's Attempt Escape, then E at the cell door opens the minigame.</summary>
+    private static void OpenCellDoorLockpick(Game game)
+    {
+        game.Set("JailEscapeSystem.Instance._hasLockpick", true);
+        game.Run("press E", "press Down", "press Enter", "teleport 461.2 -993.8 24.9", "wait 300", "press E", "wait 100");
     }
 
     private static int Seconds(string screen)
