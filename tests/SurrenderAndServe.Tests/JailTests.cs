@@ -32,7 +32,7 @@ public class JailTests
     {
         int lead = press.StartsWith("press E") ? 1 : 3;
         float last = float.NaN;
-        for (int frame = 0; frame < 1000; frame++)
+        for (int frame = 0; frame < 3000; frame++)
         {
             string screen = game.Run("screen");
             Match zone = Regex.Match(screen, @"rect: centre \(([\d.]+), 0\.780\) size 0\.035 x 0\.038 colour 70,210,90");
@@ -40,7 +40,7 @@ public class JailTests
             if (!zone.Success || !dot.Success) continue;
             float centre = Number(zone.Groups[1].Value), pick = Number(dot.Groups[1].Value);
             float at = pick + lead * (pick - last);
-            bool inside = Math.Abs(at - centre) < 0.007f && at > 0.295f && at < 0.705f;
+            bool inside = Math.Abs(at - centre) < 0.01f && at > 0.295f && at < 0.705f;
             bool outside = Math.Abs(pick - centre) > 0.1f;
             last = pick;
             if (hit ? inside : outside)

@@ -111,12 +111,13 @@ public class SurrenderTests
             game.Run(Menu.Pick(Menu.Features, 2));
             game.Run(Menu.Close);
             string arrest = game.Run("wanted 2", "weapon Pistol 40", "weapon Nightstick 1", "press X", "wait 700", "spawn cop 4",
-                                     "wait 24000", "state", "screen", "hold E 1500", "wait 2500", "state");
+                                     "wait 24000", "state", "screen", "holdcontrol VehicleHorn 3000", "wait 3500", "state");
             Assert.Contains("[banner] ~b~Busted~s~ | ", arrest);
             Assert.Matches(@"\[state\] vehicle \d+ police seat [12] doors locked 4", arrest);
             Assert.Matches(@"position \((2[1-9]\d|3\d\d)\.\d, -9\d\d", arrest);
             Assert.Contains("blip: Transport Unit (PoliceCar, Blue)", arrest);
-            // The hold skips the rest of the ride: booked into the cell well before the car would arrive.
+            // The hold (the horn: E in a car, L3 on a pad) skips the rest of the ride: booked into the cell well
+            // before the car would arrive. Held well past the 1.25 s it needs, as ticks are 250 ms apart.
             Assert.Contains("[help] Hold ~INPUT_CONTEXT~ to skip police transport.", arrest);
             Assert.Contains("[state] position (459.6, -994.5, 24.9)", arrest);
             Assert.Contains("[state] wanted 0/5", arrest);
