@@ -730,10 +730,11 @@ public class BountyHunterSystem : Script
         _huntersWentLethal = false;
         _currentFaction = FactionForLevel(stars);
         SpawnWave(count, stars);
-        // If nothing spawned (no road node, or a model failed to load), the state stays unchanged
-        // and the wave is tried again five game minutes later.
+        // If nothing spawned (no road node, or a model failed to load), the state and the wave
+        // number stay unchanged and the wave is tried again five game minutes later.
         if (AliveHunterCount() == 0)
         {
+            _waveNumber--;
             _nextWaveAtGameMinutes = _gameMinutes + 5.0;
             return;
         }
