@@ -61,7 +61,8 @@ public class CellDoorLock : Script
 
     /// <summary>
     /// Reads the current door state near DoorPos, then writes the requested lock state back with
-    /// the heading it just read. Always returns true, so a queued request clears after one tick.
+    /// the heading it just read. Returns true only when the door then reads back in that state, so
+    /// a request for a door that is not loaded stays queued.
     /// </summary>
     private static bool TryApply(bool lockIt)
     {
@@ -77,6 +78,9 @@ public class CellDoorLock : Script
             DoorHash, DoorPos.X, DoorPos.Y, DoorPos.Z,
             lockIt,
             _cachedHeading, 0);
-        return true;
+        var locked = new OutputArgument();
+        Function.Call(Hash.GET_STATE_OF_CLOSEST_DOOR_OF_TYPE,
+            DoorHash, DoorPos.X, DoorPos.Y, DoorPos.Z, locked, d);
+        return locked.GetResult<bool>() == lockIt;
     }
 }
