@@ -322,7 +322,9 @@ public class CommunityServiceJob
 
     private void HandlePickup()
     {
-        if (_trash.Count == 0) return;
+        // A stopped job (its handlers dropped) has nothing left to do; a running one with no litter
+        // goes on to the completion check.
+        if (_trash.Count == 0 && Finished == null) return;
 
         Ped  player = Game.Player.Character;
         // The loop walks backwards so RemoveAt(i) does not shift unvisited items. The break limits
