@@ -212,7 +212,7 @@ public class CustodyManager : Script
                     return;
                 }
 
-                JailEscapeSystem.Instance.StartEscapeMission();
+                JailEscapeSystem.Instance?.StartEscapeMission();
             }
         });
     }
