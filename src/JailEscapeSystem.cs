@@ -103,6 +103,8 @@ public class JailEscapeSystem : Script
     {
         if (_state == EscapeState.Idle) return;
 
+        // A running minigame is stopped with its handlers, so a later pick cannot open the door.
+        if (_minigameActive) LockpickMinigame.Instance?.Cleanup();
         _minigameActive = false;
         _escapeAttempted = true;
         StopLockpickAnimation();
