@@ -254,12 +254,13 @@ public class ModSettingsMenu : Script
     }
 
     /// <summary>
-    /// Rebuilding the menus before showing them makes the items reflect the current settings.
+    /// Rebuilding the menus before showing them makes the items reflect the current settings. With
+    /// any of the menus open, a submenu included, the toggle closes them all.
     /// </summary>
     private void ToggleMainMenu()
     {
         BuildMenus();
-        _mainMenu.Visible = !_mainMenu.Visible;
+        if (_pool.AreAnyVisible) _pool.HideAll(); else _mainMenu.Visible = true;
     }
 
     private static void TeleportToJailCell()

@@ -28,6 +28,10 @@ namespace LemonUI
 
         public void Remove(IProcessable item) => _items.Remove(item);
 
+        public bool AreAnyVisible => _items.Any(item => item.Visible);
+
+        public void HideAll() => _items.ForEach(item => item.Visible = false);
+
         public void Process()
         {
             foreach (IProcessable item in _items.ToArray()) item.Process();

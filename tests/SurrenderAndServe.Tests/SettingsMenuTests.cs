@@ -56,13 +56,19 @@ public class SettingsMenuTests
     }
 
     [Fact]
-    public void PadChordOfMenuButtonsTogglesTheMenu()
+    public void PadChordOfMenuButtonsTogglesTheMenuAndTheToggleClosesAnOpenSubmenu()
     {
         using (var game = new Game())
         {
             Assert.DoesNotContain("[menu]", game.Run("control FrontendLeft", "control Reload"));
             Assert.Contains("[menu] Surrender & Serve - Settings: > Features", game.Run("control FrontendLeft Reload"));
             Assert.Contains("[menu] closed Surrender & Serve - Settings", game.Run("control FrontendLeft Reload"));
+
+            // With a submenu open, the toggle closes it instead of opening the main menu on top of it.
+            game.Run("press F11", "press Enter");
+            string toggled = game.Run("press F11", "wait 100", "screen");
+            Assert.Contains("[menu] closed Surrender & Serve - Features", toggled);
+            Assert.DoesNotContain("menu: ", toggled);
         }
     }
 
