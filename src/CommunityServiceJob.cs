@@ -133,6 +133,8 @@ public class CommunityServiceJob
     public void Tick()
     {
         _ui.Process();
+        // A disabled control stays disabled for one frame only, so the lock is applied every tick.
+        DisableCombatControls();
         DrawMarkersAndSubtitle();
         HandlePickup();
         // A finished job has stopped and cleared its litter, and the player may already be released.
@@ -415,8 +417,7 @@ public class CommunityServiceJob
 
     private void DisableCombatControls()
     {
-        // The disable flag is applied only once at Start. The same indices are passed again with
-        // false in Enable.
+        // Applied at Start and on every Tick; Enable turns the same indices back on.
         foreach (int c in _lock)
             Function.Call(Hash.DISABLE_CONTROL_ACTION, 0, c, true);
     }
@@ -424,7 +425,7 @@ public class CommunityServiceJob
     private void EnableCombatControls()
     {
         foreach (int c in _lock)
-            Function.Call(Hash.DISABLE_CONTROL_ACTION, 0, c, false);
+            Function.Call(Hash.ENABLE_CONTROL_ACTION, 0, c, true);
     }
 
     private class Site

@@ -56,6 +56,8 @@ namespace StandIn
 
         public static void Disable(int control) => Disabled.Add(control);
 
+        public static void Enable(int control) => Disabled.Remove(control);
+
         internal static void BeginFrame()
         {
             Commands.Process();

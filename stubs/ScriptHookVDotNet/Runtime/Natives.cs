@@ -21,6 +21,7 @@ namespace StandIn
             {
                 // ---- controls ----
                 case Hash.DISABLE_CONTROL_ACTION: Input.Disable(I(a, 1)); return null;
+                case Hash.ENABLE_CONTROL_ACTION: Input.Enable(I(a, 1)); return null;
                 case Hash.IS_CONTROL_PRESSED: return Input.IsPressed(I(a, 1), false);
                 case Hash.IS_DISABLED_CONTROL_PRESSED: return Input.IsPressed(I(a, 1), true);
                 case Hash.IS_CONTROL_JUST_PRESSED: return Input.IsJustPressed(I(a, 1), false);
