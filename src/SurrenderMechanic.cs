@@ -35,6 +35,7 @@ public class SurrenderMechanic : Script
     private readonly SurrenderTransportSystem _transport = new SurrenderTransportSystem();
 
     private bool _surrenderedViaHold;
+    private bool _surrenderChordTapped;
     private float _holdTimer = 0f;
     private bool _isHolding = false;
     private TimerBarProgress _holdBar;
@@ -132,12 +133,17 @@ public class SurrenderMechanic : Script
         }
         else _helpHintShown = false;
 
-        // Both buttons must be just-pressed in the same frame, so a tapped chord toggles surrender
-        // once while the held chord feeds the hold-to-arrest path.
+        // Both buttons must be just-pressed in the same frame. Like the key, the chord toggles
+        // surrender when it is let go, so a held chord feeds the hold-to-arrest path first.
         if (!_arrestController.IsActive &&
             Game.IsControlJustPressed(SurrenderButton1) &&
             Game.IsControlJustPressed(SurrenderButton2))
-            HandleSurrenderToggle();
+            _surrenderChordTapped = true;
+        if (_surrenderChordTapped && !(Game.IsControlPressed(SurrenderButton1) && Game.IsControlPressed(SurrenderButton2)))
+        {
+            _surrenderChordTapped = false;
+            if (_surrenderedViaHold) _surrenderedViaHold = false; else HandleSurrenderToggle();
+        }
 
         if (_isSurrendered && !_isExitingSurrender)
             DisableCombatControls();

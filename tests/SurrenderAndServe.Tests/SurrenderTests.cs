@@ -104,6 +104,24 @@ public class SurrenderTests
     }
 
     [Fact]
+    public void ThePadChordTappedTogglesTheSurrenderAndHeldForcesAnArrest()
+    {
+        using (var game = new Game())
+        {
+            game.Run(Menu.Pick(Menu.Custody, 0));
+            game.Run(Menu.Close);
+            game.Run("wanted 1", "control FrontendLeft FrontendAccept");
+            game.RunUntil(Surrendered);
+            game.Run("wait 600", "control FrontendLeft FrontendAccept");
+            game.RunUntil("[notify] Surrender cancelled.");
+
+            Assert.Matches(@"bar: Hold to force arrest [1-9]\d%", game.Run("holdcontrol FrontendLeft FrontendAccept 2500", "wait 500", "screen"));
+            game.RunUntil("[banner] ~b~Busted~s~ | ");
+            Assert.Equal(1, Count(game.Output, Surrendered));
+        }
+    }
+
+    [Fact]
     public void ACopArrestsThePlayerWhoIsDrivenToMissionRowAndBookedAtTheStarsHeldBefore()
     {
         using (var game = new Game())
