@@ -791,14 +791,15 @@ public class PrisonTransportEscapeController : Script
     /// <summary>
     /// The intercept completes when the car is within 22 m of the transport, or once the 25 s
     /// timeout passes, in which case the car is teleported near the transport first. Either way the
-    /// transport stops and unlocks, the wanted level starts, and the crew take up positions.
+    /// transport stops and unlocks, the wanted level starts, and the crew take up positions. With no
+    /// getaway car, only the timeout completes it.
     /// </summary>
     private void TryCompleteInterception()
     {
-        if (_interceptComplete || _transport == null || !_transport.Exists() || _getawayVehicle == null || !_getawayVehicle.Exists())
+        if (_interceptComplete || _transport == null || !_transport.Exists())
             return;
 
-        float gap = _getawayVehicle.Position.DistanceTo(_transport.Position);
+        float gap = _getawayVehicle != null && _getawayVehicle.Exists() ? _getawayVehicle.Position.DistanceTo(_transport.Position) : float.MaxValue;
         if (gap > GetawayInterceptDistance && GetBreakoutSeconds() < GetawayInterceptTimeoutSeconds)
             return;
 
