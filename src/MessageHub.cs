@@ -101,6 +101,8 @@ public class MessageHub : Script
 
         if (tag == null) tag = "";
 
+        // A banner fading out after a hide is dropped, so the refresh below shows a new one.
+        if (Instance._sentenceBannerExpires > 0) HideSentenceTimer(true);
         // Only one sentence banner exists; later calls retitle it instead of stacking new banners.
         if (Instance._sentenceBanner == null)
         {
