@@ -151,9 +151,17 @@ public class Trial : Script
             Script.Wait(5000); // Wait 5s before release
         }
 
-        // The callback runs before EndTrial, so on a guilty verdict the prison hand-off happens
-        // while the court camera is still active.
+        // The callback runs before EndTrial. On a guilty verdict the prison hand-off fades to its
+        // own camera, so the court camera is released right after it and the trial ends there,
+        // without EndTrial's fade.
         _cb?.Invoke(_verdictGuilty);
+        if (_verdictGuilty)
+        {
+            _cam?.Delete();
+            _cam = null;
+            _stage = Stage.Idle;
+            return;
+        }
         _stage  = Stage.VerdictPause;
         _waitMs = Trial.VerdictScreenMs;
     }
