@@ -517,9 +517,9 @@ public class PrisonSystem : Script
 
     private void SetPrisonControlsLocked(bool locked)
     {
-        // Input group 0 is the player control group.
+        // Input group 0 is the player control group; unlocking enables the controls again.
         foreach (var c in _lockMove)
-            Function.Call(Hash.DISABLE_CONTROL_ACTION, 0, (int)c, locked);
+            Function.Call(locked ? Hash.DISABLE_CONTROL_ACTION : Hash.ENABLE_CONTROL_ACTION, 0, (int)c, true);
     }
 
     private void AbortPrisonEscapeStart()
