@@ -235,6 +235,7 @@ public class CustodyManager : Script
         }
         _job?.Stop();
         _job = null;
+        UnlockNearbyDoors();
     }
 
     /// <summary>
@@ -381,6 +382,7 @@ public class CustodyManager : Script
         _job?.Stop();
         _job = null;
         JailEscapeSystem.Instance?.Cleanup();
+        UnlockNearbyDoors();
 
         ClothesManager.Restore(Game.Player.Character);
         PlayerInventoryManager.RestoreSavedWeapons(Game.Player.Character);
@@ -448,6 +450,18 @@ public class CustodyManager : Script
 
         if (DebugDoorScan)
             GTA.UI.Notification.Show($"LockNearbyDoors: {_lockedDoors.Count} doors processed", false);
+    }
+
+    /// <summary>
+    /// Puts back the doors LockNearbyDoors locked; doors that were already locked stay locked.
+    /// </summary>
+    private void UnlockNearbyDoors()
+    {
+        foreach (LockedDoor door in _lockedDoors)
+            if (!door.WasLocked)
+                Function.Call(Hash.SET_STATE_OF_CLOSEST_DOOR_OF_TYPE,
+                    door.Hash, door.Pos.X, door.Pos.Y, door.Pos.Z, false, door.Heading, 1);
+        _lockedDoors.Clear();
     }
 
     /// <summary>
