@@ -5,8 +5,8 @@ using GTA.Math;
 using GTA.UI;
 
 /// <summary>
-/// Trial flow: cell, then lawyer menu, then court camera for 4 s, then the verdict, then a pause,
-/// then release or a hand-off.
+/// Trial flow: cell, then lawyer menu, then court camera for 4 s, then the verdict, then a prison
+/// hand-off, or a pause and then release.
 /// </summary>
 public class Trial : Script
 {
@@ -151,9 +151,9 @@ public class Trial : Script
             Script.Wait(5000); // Wait 5s before release
         }
 
-        // The callback runs before EndTrial. On a guilty verdict the prison hand-off fades to its
-        // own camera, so the court camera is released right after it and the trial ends there,
-        // without EndTrial's fade.
+        // On a guilty verdict the prison hand-off fades to its own camera, so the court camera is
+        // released right after it and the trial ends there, without EndTrial's fade. An acquittal
+        // waits out the verdict pause, then EndTrial releases the player.
         _cb?.Invoke(_verdictGuilty);
         if (_verdictGuilty)
         {

@@ -66,7 +66,7 @@ public class PrisonTests
             Match months = Regex.Match(game.RunUntil("game-months."), @"Prison sentence: (\d+) game-months\.");
             Assert.InRange(int.Parse(months.Groups[1].Value), 10, 12);
 
-            // The trial's own ending, 8 s after the verdict, leaves the prisoner as the prison placed him.
+            // Past the verdict's 8 s, the prisoner stays as the prison placed him.
             string prison = game.Run("wait 9000", "state", "screen");
             Assert.Contains(PrisonCell, prison);
             Assert.Contains("frozen yes invincible yes", prison);
