@@ -6,8 +6,6 @@ using LemonUI.Scaleform;
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using MsgType = LemonUI.Scaleform.MessageType;
-using LemonColor = System.Drawing.Color;
 
 /// <summary>
 /// Script that owns every on-screen banner and help toast; one ObjectPool draws them all from its
@@ -51,26 +49,26 @@ public class MessageHub : Script
     /// Maps a colour to an in-game text colour tag; any colour not listed here yields an empty tag
     /// and the text keeps its default colour.
     /// </summary>
-    private static string ToTag(LemonColor color)
+    private static string ToTag(Color color)
     {
         // Empty means "no recolour".
-        if (color == LemonColor.Empty) return "";
+        if (color == Color.Empty) return "";
 
-        if (color == LemonColor.Red) return "~r~";
+        if (color == Color.Red) return "~r~";
 
-        if (color == LemonColor.Green) return "~g~";
+        if (color == Color.Green) return "~g~";
 
-        if (color == LemonColor.Blue) return "~b~";
+        if (color == Color.Blue) return "~b~";
 
-        if (color == LemonColor.Yellow || color == LemonColor.Gold) return "~y~";
+        if (color == Color.Yellow || color == Color.Gold) return "~y~";
 
-        if (color == LemonColor.Orange) return "~o~";
+        if (color == Color.Orange) return "~o~";
 
-        if (color == LemonColor.Purple || color == LemonColor.Magenta) return "~p~";
+        if (color == Color.Purple || color == Color.Magenta) return "~p~";
 
-        if (color == LemonColor.LightBlue || color == LemonColor.Cyan) return "~b~";   // GTA light-blue tag
+        if (color == Color.LightBlue || color == Color.Cyan) return "~b~";   // GTA light-blue tag
 
-        if (color == LemonColor.Gray || color == LemonColor.Silver) return "~c~";
+        if (color == Color.Gray || color == Color.Silver) return "~c~";
 
         return ""; // unrecognised colour → no recolor
     }
@@ -79,18 +77,18 @@ public class MessageHub : Script
         => GTA.UI.Notification.Show(text, false);
 
     /* ---------- BIG scaleform banners ---------- */
-    public static void ShowMissionPassed(string title, int stayMs = 7000, string sub = "", LemonColor? color = null)
+    public static void ShowMissionPassed(string title, int stayMs = 7000, string sub = "", Color? color = null)
     {
         Ensure();
-        Instance.AddBanner(title, sub, MsgType.MissionPassedOldGen, stayMs, color);
+        Instance.AddBanner(title, sub, MessageType.MissionPassedOldGen, stayMs, color);
     }
     public static void ShowBusted(string title = "Busted", string sub = "",
-                                  int stayMs = 4000, LemonColor? color = null)
+                                  int stayMs = 4000, Color? color = null)
     {
         Ensure();
-        Instance.AddBanner(title, sub, MsgType.Wasted, stayMs, color);
+        Instance.AddBanner(title, sub, MessageType.Wasted, stayMs, color);
     }
-    public static void ShowOrUpdateSentenceTimer(int daysLeft, int hoursLeft, LemonColor? color = null)
+    public static void ShowOrUpdateSentenceTimer(int daysLeft, int hoursLeft, Color? color = null)
     {
         Ensure();
 
@@ -108,7 +106,7 @@ public class MessageHub : Script
         {
             Instance._sentenceTag = tag;
             Instance._sentenceBanner = new BigMessage(tag + txt + "~s~", "")
-            { Type = MsgType.MissionPassedOldGen, Visible = true };
+            { Type = MessageType.MissionPassedOldGen, Visible = true };
             Instance._pool.Add(Instance._sentenceBanner);
         }
         else
@@ -181,20 +179,20 @@ public class MessageHub : Script
     /// Queues a banner that OnTick shows for stayMs, fades out, and then removes.
     /// </summary>
     private void AddBanner(string title, string sub,
-                           MsgType type, int stayMs, LemonColor? color = null)
+                           MessageType type, int stayMs, Color? color = null)
     {
         /* ── kill an active sentence-timer instantly ────────────────── */
-        if (type == MsgType.MissionPassedOldGen && _sentenceBanner != null)
+        if (type == MessageType.MissionPassedOldGen && _sentenceBanner != null)
             HideSentenceTimer(true);
 
         // MissionPassedOldGen banners replace each other, including the sentence timer, so only
         // one is on screen at a time.
-        if (type == MsgType.MissionPassedOldGen)
+        if (type == MessageType.MissionPassedOldGen)
         {
             // Iterates backwards so RemoveAt does not skip the next element.
             for (int i = _active.Count - 1; i >= 0; --i)
             {
-                if (_active[i].Msg.Type == MsgType.MissionPassedOldGen)
+                if (_active[i].Msg.Type == MessageType.MissionPassedOldGen)
                 {
                     _pool.Remove(_active[i].Msg);
                     _active.RemoveAt(i);
