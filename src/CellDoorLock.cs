@@ -42,7 +42,7 @@ public class CellDoorLock : Script
     /// A null desired state means nothing is queued; after a successful apply the request is
     /// dropped, and until then the wait counter only resets, so retries never stop.
     /// </summary>
-    private void OnTick(object c, System.EventArgs __)
+    private void OnTick(object sender, System.EventArgs e)
     {
         if (_desiredState == null) return;
 

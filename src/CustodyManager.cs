@@ -341,7 +341,7 @@ public class CustodyManager : Script
         }
     }
 
-    private void OnTick(object _, EventArgs __)
+    private void OnTick(object sender, EventArgs e)
     {
         _pool.Process();
         _job?.Tick();

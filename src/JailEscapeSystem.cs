@@ -142,7 +142,7 @@ public class JailEscapeSystem : Script
         GTA.Native.Function.Call(GTA.Native.Hash.SET_SCENARIO_PED_DENSITY_MULTIPLIER_THIS_FRAME, 0f, 0f);
     }
 
-    private void OnTick(object c, EventArgs __)
+    private void OnTick(object sender, EventArgs e)
     {
         // Purge non-cop peds around the cell while the escape is in progress.
         if (_state == EscapeState.HasLockpick || _state == EscapeState.Lockpicking || _state == EscapeState.RetrievingArmory)

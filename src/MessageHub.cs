@@ -215,7 +215,7 @@ public class MessageHub : Script
         _active.Add(new TimedBanner { Msg = msg, StayMs = stayMs });
     }
 
-    private void OnTick(object c, EventArgs __)
+    private void OnTick(object sender, EventArgs e)
     {
         _pool.Process();                               // animate banners
 

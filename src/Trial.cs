@@ -73,7 +73,7 @@ public class Trial : Script
         MessageHub.ShowHelp("Press ~INPUT_CONTEXT~ to open the lawyer menu.", 4000, sound: false);
     }
 
-    private void OnTick(object _, EventArgs __)
+    private void OnTick(object sender, EventArgs e)
     {
         _pool.Process();
 
