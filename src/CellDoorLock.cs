@@ -66,21 +66,20 @@ public class CellDoorLock : Script
     /// </summary>
     private static bool TryApply(bool lockIt)
     {
+        var wasLocked = new OutputArgument();
         var heading = new OutputArgument();
-        var d = new OutputArgument();
 
         Function.Call(Hash.GET_STATE_OF_CLOSEST_DOOR_OF_TYPE,
-            DoorHash, DoorPos.X, DoorPos.Y, DoorPos.Z, heading, d);
+            DoorHash, DoorPos.X, DoorPos.Y, DoorPos.Z, wasLocked, heading);
 
-        float curHeading = d.GetResult<float>();
-        _cachedHeading = curHeading;
+        _cachedHeading = heading.GetResult<float>();
         Function.Call(Hash.SET_STATE_OF_CLOSEST_DOOR_OF_TYPE,
             DoorHash, DoorPos.X, DoorPos.Y, DoorPos.Z,
             lockIt,
             _cachedHeading, 0);
         var locked = new OutputArgument();
         Function.Call(Hash.GET_STATE_OF_CLOSEST_DOOR_OF_TYPE,
-            DoorHash, DoorPos.X, DoorPos.Y, DoorPos.Z, locked, d);
+            DoorHash, DoorPos.X, DoorPos.Y, DoorPos.Z, locked, heading);
         return locked.GetResult<bool>() == lockIt;
     }
 }

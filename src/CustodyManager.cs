@@ -423,12 +423,12 @@ public class CustodyManager : Script
             int hash = prop.Model.Hash;
             Vector3 pos = prop.Position;
 
-            var outHash = new GTA.Native.OutputArgument();
-            var outHeading = new GTA.Native.OutputArgument();
+            var outLocked = new OutputArgument();
+            var outHeading = new OutputArgument();
             Function.Call(Hash.GET_STATE_OF_CLOSEST_DOOR_OF_TYPE,
-                hash, pos.X, pos.Y, pos.Z, outHash, outHeading);
+                hash, pos.X, pos.Y, pos.Z, outLocked, outHeading);
 
-            bool wasLocked = outHash.GetResult<bool>();
+            bool wasLocked = outLocked.GetResult<bool>();
             float heading = outHeading.GetResult<float>();
 
             bool alreadyTracked = _lockedDoors.Exists(d => d.Hash == hash && d.Pos.DistanceToSquared(pos) < 0.01f);
