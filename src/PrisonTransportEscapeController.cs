@@ -46,7 +46,7 @@ public class PrisonTransportEscapeController : Script
     /// <summary>
     /// Guards BeginBreakout so it runs at most once per ride; reset only by Cleanup.
     /// </summary>
-    private bool _inputMessageShown = false;
+    private bool _breakoutBegun = false;
     private bool _interceptComplete = false;
     private bool _interceptFallbackUsed = false;
     private bool _heistersTakingInterceptPositions = false;
@@ -158,7 +158,7 @@ public class PrisonTransportEscapeController : Script
 
         IsActive = true;
         _phase = EscapePhase.TransportRide;
-        _inputMessageShown = false;
+        _breakoutBegun = false;
         _eWasDown = false;
         _routeIndex = 0;
         _breakoutStartedUtc = DateTime.MinValue;
@@ -222,7 +222,7 @@ public class PrisonTransportEscapeController : Script
             GetGetawayDistanceToTransport(),
             _playerExitedTransportAfterIntercept,
             _playerEnteredGetawayAfterIntercept,
-            _inputMessageShown,
+            _breakoutBegun,
             _routeIndex,
             GetBreakoutSeconds());
     }
@@ -248,7 +248,7 @@ public class PrisonTransportEscapeController : Script
         _transport = null;
         IsActive = false;
         _phase = EscapePhase.Idle;
-        _inputMessageShown = false;
+        _breakoutBegun = false;
         _interceptComplete = false;
         _interceptFallbackUsed = false;
         _heistersTakingInterceptPositions = false;
@@ -311,10 +311,10 @@ public class PrisonTransportEscapeController : Script
 
     private void BeginBreakout()
     {
-        if (_inputMessageShown)
+        if (_breakoutBegun)
             return;
 
-        _inputMessageShown = true;
+        _breakoutBegun = true;
         _interceptComplete = false;
         _interceptFallbackUsed = false;
         _heistersTakingInterceptPositions = false;
@@ -378,11 +378,11 @@ public class PrisonTransportEscapeController : Script
         MaintainGetawayVehicleAccess();
         MaintainGetawayCrew();
 
-        bool breakoutSeconds = GetBreakoutSeconds() >= 5.0;
+        bool breakoutLongEnough = GetBreakoutSeconds() >= 5.0;
         // Both the wanted-level property and the native check must show zero before the police
         // count as lost.
         bool noPolice = Game.Player.WantedLevel <= 0 && !Function.Call<bool>(Hash.IS_PLAYER_WANTED_LEVEL_GREATER, Game.Player, 0);
-        if (_playerExitedTransportAfterIntercept && breakoutSeconds && noPolice)
+        if (_playerExitedTransportAfterIntercept && breakoutLongEnough && noPolice)
             CompleteEscape();
     }
 
