@@ -327,12 +327,12 @@ public class PrisonSystem : Script
                     MessageHub.ShowNotification("Prison escape is disabled in settings.");
                     return;
                 }
-                StartPrisonEscapePlaceholder();
+                StartPrisonEscape();
             }
         });
     }
 
-    private void StartPrisonEscapePlaceholder()
+    private void StartPrisonEscape()
     {
         // BeginEscapeRun runs before the fade. It clears the camera, the control locks and the
         // police suppression.
@@ -346,7 +346,7 @@ public class PrisonSystem : Script
         if (PrisonTransportEscapeController.Instance == null)
             new PrisonTransportEscapeController();
 
-        if (!PrisonTransportEscapeController.Instance.StartTestRide())
+        if (!PrisonTransportEscapeController.Instance.StartRide())
         {
             MessageHub.ShowNotification("~r~Prison transport failed to spawn.");
             // If the spawn fails, the player goes back to the cell with the timer running again.

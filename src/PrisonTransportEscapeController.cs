@@ -132,7 +132,7 @@ public class PrisonTransportEscapeController : Script
     /// previous run is wiped first, and the wipe is repeated on failure so no half-built entities
     /// are left.
     /// </summary>
-    public bool StartTestRide()
+    public bool StartRide()
     {
         Cleanup();
 
@@ -229,7 +229,7 @@ public class PrisonTransportEscapeController : Script
 
     /// <summary>
     /// Deletes every entity this run spawned and resets all state to Idle. It is safe to call when
-    /// nothing is active, and StartTestRide relies on that.
+    /// nothing is active, and StartRide relies on that.
     /// </summary>
     public void Cleanup()
     {
