@@ -101,7 +101,7 @@ public class CommunityServiceJob
     private readonly List<Prop>      _trash = new List<Prop>();
     private readonly Random          _rng   = new Random();
     private readonly ObjectPool      _ui    = new ObjectPool();
-    private readonly int[]           _lock  = { 24, 25, 263, 142, 45, 37, 21, 22 };
+    private readonly int[]           _combatControls = { 24, 25, 263, 142, 45, 37, 21, 22 };
 
     private DateTime _nextHelpUtc = DateTime.UtcNow;
 
@@ -280,8 +280,8 @@ public class CommunityServiceJob
         // Loading is polled up to 24 times. The wait per poll reuses the TotalTrash value, so
         // changing that constant also changes the load timeout.
         model.Request(1200);
-        int waitedMs = 0;
-        while (!model.IsLoaded && waitedMs++ < 24) Script.Wait(TotalTrash);
+        int polls = 0;
+        while (!model.IsLoaded && polls++ < 24) Script.Wait(TotalTrash);
         return model.IsLoaded;
     }
 
@@ -418,13 +418,13 @@ public class CommunityServiceJob
     private void DisableCombatControls()
     {
         // Applied at Start and on every Tick; Enable turns the same indices back on.
-        foreach (int c in _lock)
+        foreach (int c in _combatControls)
             Function.Call(Hash.DISABLE_CONTROL_ACTION, 0, c, true);
     }
 
     private void EnableCombatControls()
     {
-        foreach (int c in _lock)
+        foreach (int c in _combatControls)
             Function.Call(Hash.ENABLE_CONTROL_ACTION, 0, c, true);
     }
 

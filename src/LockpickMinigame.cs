@@ -31,7 +31,7 @@ public class LockpickMinigame : Script
     public event Action OnFailure;
 
     private readonly ScriptSettings _settings;
-    private readonly string _sec = "LockpickMinigame";
+    private readonly string _section = "LockpickMinigame";
     private readonly Random _rng = new Random();
     private Keys _pickKey;
     private GTA.Control _pickButton;
@@ -53,10 +53,10 @@ public class LockpickMinigame : Script
     {
         Instance = this;
         _settings = ScriptSettings.Load("scripts\\LockpickVSettings.ini");
-        _pickKey = _settings.GetValue<Keys>(_sec, "PickKey", Keys.Space);
-        _pickButton = _settings.GetValue<GTA.Control>(_sec, "PickButton", GTA.Control.Context);
-        _settings.SetValue(_sec, "PickKey", _pickKey);
-        _settings.SetValue(_sec, "PickButton", _pickButton);
+        _pickKey = _settings.GetValue<Keys>(_section, "PickKey", Keys.Space);
+        _pickButton = _settings.GetValue<GTA.Control>(_section, "PickButton", GTA.Control.Context);
+        _settings.SetValue(_section, "PickKey", _pickKey);
+        _settings.SetValue(_section, "PickButton", _pickButton);
         _settings.Save();
 
         Interval = 0;
@@ -119,7 +119,7 @@ public class LockpickMinigame : Script
             if (_closeTimer <= 0f)
             {
                 _isActive = false;
-                ClearResultHandlersAfterInvoke();
+                ClearAndInvokeResultHandlers();
             }
             return;
         }
@@ -145,7 +145,7 @@ public class LockpickMinigame : Script
     /// Handlers are copied and cleared before they are invoked, so a callback that registers new
     /// handlers is not wiped, and the game does not fire twice.
     /// </summary>
-    private void ClearResultHandlersAfterInvoke()
+    private void ClearAndInvokeResultHandlers()
     {
         var success = OnSuccess;
         var failure = OnFailure;
@@ -161,8 +161,8 @@ public class LockpickMinigame : Script
     /// </summary>
     private void StartNextPin()
     {
-        float start = 1.0f - SweetSpotWidth;
-        _sweetSpotStart = (float)(_rng.NextDouble() * start);
+        float maxStart = 1.0f - SweetSpotWidth;
+        _sweetSpotStart = (float)(_rng.NextDouble() * maxStart);
         _pickPosition = _direction > 0f ? 0f : 1f;
         // Sets the start position from the old direction and then reverses it, so the pick moves
         // away from the edge it starts on.
