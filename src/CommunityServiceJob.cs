@@ -266,7 +266,7 @@ public class CommunityServiceJob
 
     private static Prop CreateLitterPropNative(Model model, Vector3 spawnPos)
     {
-        int handle = Function.Call<int>(Hash.CREATE_OBJECT_NO_OFFSET, (InputArgument)model.Hash, spawnPos.X, spawnPos.Y, spawnPos.Z, true, true, false);
+        int handle = Function.Call<int>(Hash.CREATE_OBJECT_NO_OFFSET, model.Hash, spawnPos.X, spawnPos.Y, spawnPos.Z, true, true, false);
         // A zero handle or a handle the game no longer knows means creation failed. Null tells the
         // caller to try the next path.
         if (handle == 0 || !Function.Call<bool>(Hash.DOES_ENTITY_EXIST, handle)) return null;
@@ -366,7 +366,7 @@ public class CommunityServiceJob
             // teardown.
             Script.Wait(10000);
 
-            { var f = Finished; if (f != null) f(); }
+            Finished?.Invoke();
 
             // Stop clears the litter list, so the help loop below sees an empty list and does
             // nothing.
@@ -709,8 +709,7 @@ internal static class ClothesManager
         // An out-of-range texture falls back to texture 0 rather than skipping the slot.
         int validTexture = textureCount > c.texture ? c.texture : 0;
 
-        int palette = c.palette;
-        Function.Call(Hash.SET_PED_COMPONENT_VARIATION, ped, slot, c.drawable, validTexture, palette);
+        Function.Call(Hash.SET_PED_COMPONENT_VARIATION, ped, slot, c.drawable, validTexture, c.palette);
     }
 
     private static void ClearMask(Ped ped)

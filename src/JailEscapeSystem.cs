@@ -261,7 +261,7 @@ public class JailEscapeSystem : Script
         {
             try
             {
-                LockpickMinigame minigame = new LockpickMinigame();
+                new LockpickMinigame();
                 Wait(100);
             }
             catch (System.Exception ex)

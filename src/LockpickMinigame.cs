@@ -149,9 +149,8 @@ public class LockpickMinigame : Script
     {
         var success = OnSuccess;
         var failure = OnFailure;
-        bool won = _hasWon;
         ClearResultHandlers();
-        if (won) success?.Invoke(); else failure?.Invoke();
+        if (_hasWon) success?.Invoke(); else failure?.Invoke();
     }
 
     /// <summary>

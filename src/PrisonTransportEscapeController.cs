@@ -438,7 +438,7 @@ public class PrisonTransportEscapeController : Script
 
         Ped driver = GetBestGetawayDriver();
         // The driver is the first living heister, which GetBestGetawayDriver picks by list order.
-        if (driver != null && driver.Exists() && ((Entity)driver).IsAlive)
+        if (driver != null && driver.Exists() && driver.IsAlive)
         {
             if (!driver.IsInVehicle(_getawayVehicle))
                 Function.Call(Hash.SET_PED_INTO_VEHICLE, driver, _getawayVehicle, (int)VehicleSeat.Driver);
@@ -480,7 +480,7 @@ public class PrisonTransportEscapeController : Script
     {
         foreach (Ped heister in _heisters)
         {
-            if (heister != null && heister.Exists() && ((Entity)heister).IsAlive)
+            if (heister != null && heister.Exists() && heister.IsAlive)
                 return heister;
         }
 

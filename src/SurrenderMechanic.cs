@@ -215,7 +215,7 @@ public class SurrenderMechanic : Script
                     // Dead peds, animals and the player are skipped so the nearest-cop distance
                     // only counts officers who can make the arrest.
                     if (ped == null || !ped.IsHuman || !ped.IsAlive || ped == player) continue;
-                    if (ped.RelationshipGroup != (RelationshipGroup)Game.GenerateHash("COP")) continue;
+                    if (ped.RelationshipGroup != Game.GenerateHash("COP")) continue;
 
                     float distance = player.Position.DistanceTo(ped.Position);
                     if (distance < _closestCopDistance)
@@ -611,7 +611,7 @@ public class SurrenderMechanic : Script
         {
             if (ped == null || !ped.IsHuman || !ped.IsAlive || ped == player) continue;
 
-            if (ped.RelationshipGroup != (RelationshipGroup)Game.GenerateHash("COP")) continue;
+            if (ped.RelationshipGroup != Game.GenerateHash("COP")) continue;
             // Nearby cops are cleared and allowed to react again so none keep an arrest task on
             // the player after the teleport.
             Function.Call(Hash.CLEAR_PED_TASKS_IMMEDIATELY, ped);
@@ -671,7 +671,7 @@ public class SurrenderMechanic : Script
         foreach (Ped ped in World.GetNearbyPeds(player, 80.0f))
         {
             if (ped == null || !ped.Exists() || !ped.IsHuman || !ped.IsAlive || ped == player) continue;
-            if (ped.RelationshipGroup != (RelationshipGroup)Game.GenerateHash("COP")) continue;
+            if (ped.RelationshipGroup != Game.GenerateHash("COP")) continue;
             // Blocking of non-temporary events and keep-task are turned off so the new aim or
             // fight task is not overridden by earlier scripted tasks.
             Function.Call(Hash.CLEAR_PED_TASKS, ped);

@@ -101,8 +101,7 @@ public sealed class SurrenderTransportSystem
             StageTransportLoading(player, arrestingOfficer ?? transportOfficer, policeVehicle, entryDoor, disableCombatControls, escortDetainingOfficers);
             EnterTransportSeat(player, policeVehicle, entryDoor, disableCombatControls);
             FinalizeTransportOccupants(player, transportOfficer, policeVehicle, entryDoor);
-            if (releaseDetainingOfficers == null) { }
-            else releaseDetainingOfficers();
+            releaseDetainingOfficers?.Invoke();
         }
         
         // Wanted suppression is reapplied after loading because the loading steps take several
@@ -269,8 +268,7 @@ public sealed class SurrenderTransportSystem
             }
 
             disableCombatControls();
-            if (maintainDetainingOfficers == null) { }
-            else maintainDetainingOfficers();
+            maintainDetainingOfficers?.Invoke();
             if (arrestingOfficer != null && arrestingOfficer.Exists())
             {
                 // The arresting officer keeps aiming and ignores other events while the car
@@ -512,8 +510,7 @@ public sealed class SurrenderTransportSystem
         Vector3 officerPos = GetOfficerDoorPosition(vehicle, rearDoorPos);
         MoveOfficerToDoor(player, officer, officerPos, disableCombatControls);
         OpenDoor(vehicle, door);
-        if (escortDetainingOfficers == null) { }
-        else escortDetainingOfficers(vehicle);
+        escortDetainingOfficers?.Invoke(vehicle);
         MovePlayerToRearDoor(player, rearDoorPos, disableCombatControls);
     }
 

@@ -107,13 +107,12 @@ public class Trial : Script
 
     private void OnLawyerPicked(LawyerMenu.Choice pick)
     {
-        float acquit = pick switch
+        _acquitChance = pick switch
         {
             LawyerMenu.Choice.PublicDefender => GetAcquitChance(0.48f, 0.06f),
             LawyerMenu.Choice.Lawyer => GetAcquitChance(0.66f, 0.07f),
             _ => GetAcquitChance(0.84f, 0.08f)
         };
-        _acquitChance = acquit;
 
         FadeOut(400);
         _cam?.Delete();
@@ -163,7 +162,7 @@ public class Trial : Script
             return;
         }
         _stage  = Stage.VerdictPause;
-        _waitMs = Trial.VerdictScreenMs;
+        _waitMs = VerdictScreenMs;
     }
 
 
