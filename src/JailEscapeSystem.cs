@@ -571,7 +571,7 @@ public class JailEscapeSystem : Script
     {
         Cleanup();
         _escapeAttempted = false;
-        _hasLockpick = _rng.NextDouble() < 0.35f; // 35% chance
+        _hasLockpick = _rng.NextDouble() < ModSettings.DefaultLockpickChancePercent / 100f;
         _minigameActive = false;
         _escapeRunStarted = false;
         _nextHelpUtc = DateTime.MinValue;

@@ -214,17 +214,17 @@ public class LockpickMinigame : Script
     {
         const float x = 0.5f;
         const float y = 0.78f;
-        float left = x - 0.46f * 0.5f;
+        float left = x - BarWidth * 0.5f;
         // Converts normalized bar positions to screen X. Example: with a zone start of 0.5, the
         // center is 0.27 + 0.5375 × 0.46 ≈ 0.517.
-        float sweetCenter = left + (_sweetSpotStart + SweetSpotWidth * 0.5f) * 0.46f;
-        float dotX = left + _pickPosition * 0.46f;
+        float sweetCenter = left + (_sweetSpotStart + SweetSpotWidth * 0.5f) * BarWidth;
+        float dotX = left + _pickPosition * BarWidth;
 
         DrawText("LOCKPICK", x, y - 0.075f, 0.62f, Color.White);
         DrawText(_statusText, x, y + 0.062f, 0.45f, _statusColor);
-        DrawRect(x, y, 0.46f, 0.04f, Color.FromArgb(190, 25, 25, 25));
-        // This width is 0.075 × 0.46, so the drawn green zone matches the hit range.
-        DrawRect(sweetCenter, y, 0.034500003f, 0.038f, Color.FromArgb(220, 70, 210, 90));
+        DrawRect(x, y, BarWidth, BarHeight, Color.FromArgb(190, 25, 25, 25));
+        // This width is SweetSpotWidth × BarWidth, so the drawn green zone matches the hit range.
+        DrawRect(sweetCenter, y, SweetSpotWidth * BarWidth, 0.038f, Color.FromArgb(220, 70, 210, 90));
         DrawRect(dotX, y, 0.008f, 0.070f, Color.FromArgb(245, 255, 255, 255));
     }
 

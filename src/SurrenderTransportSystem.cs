@@ -344,7 +344,7 @@ public sealed class SurrenderTransportSystem
         if (vehicle == null || !vehicle.Exists()) return false;
         if (vehicle.Position.DistanceTo(pickupOrigin) > PickupUsableDistance) return false;
         Vector3 rearLeftDoor = GetRearLeftDoorPosition(vehicle);
-        return rearLeftDoor.DistanceTo(pickupOrigin) <= 9f;
+        return rearLeftDoor.DistanceTo(pickupOrigin) <= RearDoorUsableDistance;
     }
 
     private static bool RecoverPickupParking(Ped driver, Vehicle vehicle, Vector3 pickupOrigin, Vector3 pickupPos)
