@@ -112,7 +112,7 @@ public class JailEscapeSystem : Script
         _duffleBagProp = null;
         RemoveDoorBlip();
         RemoveArmoryBlip();
-        CellDoorLock.Unlock(); // NEVER restore U_Lock once you're caught
+        CellDoorLock.Unlock(); // the door is left unlocked once you're caught
         ResumeJailTimer();
         BCPlusIntegration.ApplyWantedLevel(Math.Max(Game.Player.WantedLevel, 3), 5, true);
         if (guard != null && guard.Exists())

@@ -101,7 +101,7 @@ public class SurrenderMechanic : Script
         }
     }
 
-    // ---------------- Mian Tick ----------------
+    // ---------------- Main Tick ----------------
     private void OnTick(object sender, EventArgs e)
     {
         _uiPool.Process();
