@@ -277,11 +277,10 @@ public class CommunityServiceJob
     {
         if (!model.IsInCdImage || !model.IsValid) return false;
 
-        // Loading is polled up to 24 times. The wait per poll reuses the TotalTrash value, so
-        // changing that constant also changes the load timeout.
+        // Loading is polled up to 24 times, 50 ms apart.
         model.Request(1200);
         int polls = 0;
-        while (!model.IsLoaded && polls++ < 24) Script.Wait(TotalTrash);
+        while (!model.IsLoaded && polls++ < 24) Script.Wait(50);
         return model.IsLoaded;
     }
 
